@@ -19,6 +19,71 @@ namespace SOLNOTEC.Devices
         public const int minPolling = 30;
 
         /// <summary>
+        /// HTTP/XML status page.
+        /// </summary>
+        internal const string cpGetState = "wattbox_info.xml";
+
+        /// <summary>
+        /// HTTP/XML request switching an outlet, followed by the outlet number.
+        /// </summary>
+        internal const string cpSetOutlet = "control.cgi?outlet=";
+
+        /// <summary>
+        /// HTTP/XML tag of the host name.
+        /// </summary>
+        internal const string cpXmlTagSystem = "host_name";
+
+        /// <summary>
+        /// HTTP/XML tag of the firmware.
+        /// </summary>
+        internal const string cpXmlTagFirmware = "firmware_version";
+
+        /// <summary>
+        /// HTTP/XML tag of the auto reboot flag.
+        /// </summary>
+        internal const string cpXmlTagBoot = "auto_reboot";
+
+        /// <summary>
+        /// HTTP/XML tag of the serial number.
+        /// </summary>
+        internal const string cpXmlTagSerial = "serial_number";
+
+        /// <summary>
+        /// HTTP/XML tag of the outlet names.
+        /// </summary>
+        internal const string cpXmlTagName = "outlet_name";
+
+        /// <summary>
+        /// HTTP/XML tag of the outlet states.
+        /// </summary>
+        internal const string cpXmlTagState = "outlet_status";
+
+        /// <summary>
+        /// HTTP/XML tag of the outlet modes.
+        /// </summary>
+        internal const string cpXmlTagMode = "outlet_mode";
+
+        /// <summary>
+        /// HTTP/XML outlet state off.
+        /// </summary>
+        internal const string cpButtonOff = "0";
+
+        /// <summary>
+        /// HTTP/XML outlet mode disabled.
+        /// </summary>
+        internal const string cpDisabled = "0";
+
+        /// <summary>
+        /// HTTP/XML outlet mode enabled.
+        /// </summary>
+        internal const string cpEnabled = "1";
+
+        /// <summary>
+        /// HTTP/XML outlet mode reset only.
+        /// </summary>
+        internal const string cpResetOnly = "2";
+
+        /// <summary>
         /// Regex Parsing of Names.
         /// </summary>
         private static readonly Regex nameRegex = new Regex("\"([^\"]*)\"");
@@ -604,7 +669,7 @@ namespace SOLNOTEC.Devices
         public void setMode(int outlet, WattBoxMode mode)
         {
             onConsole?.Invoke($"SOLNOTECWattBox: setName setMode:{outlet} mode:{mode}");
-            if (Protocol != WattBoxProtocol.telnet || mode == WattBoxMode.Unknown)
+            if (Protocol != WattBoxProtocol.telnet || mode == WattBoxMode.unknown)
             {
                 onError?.Invoke("You cannot set the mode via HTTP/XML api please use Telnet instead.");
                 return;
