@@ -820,8 +820,11 @@ namespace SOLNOTEC.Devices
                                     updateOutletNames(parseNames(text2));
                                     namesReceived = true;
                                     break;
+                                case "OutletStatus":
+                                    updateOutletValues(text2.Split(',').Select((string a) => a == "1").ToList());
+                                    break;
                                 case "OutletMode":
-                                    updateOutletValues(text2.Split(',').Select((string a) => a == "0").ToList());
+                                    updateOutletModes(text2.Split(',').Select((string a) => a == "0" ? WattBoxMode.enabled : a == "1" ? WattBoxMode.disabled : a == "2" ? WattBoxMode.resetOnly : WattBoxMode.unknown).ToList());
                                     modesReceived = true;
                                     break;
                             }
@@ -870,17 +873,7 @@ namespace SOLNOTEC.Devices
             setFirmware(status.Description);
             updateOutletNames(status.OutletNames);
             updateOutletValues(status.OutletStates);
-            for (int i = 0; i < status.Modes.Count; i++)
-            {
-                WattBoxOutlet outlet;
-                lock (outletLock)
-                {
-                    outlets.TryGetValue(i + 1, out outlet);
-                }
-
-                outlet?.ApplyMode(status.Modes[i]);
-            }
-
+            updateOutletModes(status.Modes);
             namesReceived = true;
             modesReceived = true;
             updateOutletAvailability(true);
@@ -1020,6 +1013,24 @@ namespace SOLNOTEC.Devices
             }
 
             notifyUpdated(list);
+        }
+
+        /// <summary>
+        /// Handle updates to the Outlets modes.
+        /// </summary>
+        /// <param name="values">List of modes.</param>
+        private void updateOutletModes(List<WattBoxMode> values)
+        {
+            for (int i = 0; i < values.Count; i++)
+            {
+                WattBoxOutlet outlet;
+                lock (outletLock)
+                {
+                    outlets.TryGetValue(i + 1, out outlet);
+                }
+
+                outlet?.ApplyMode(values[i]);
+            }
         }
 
         /// <summary>
