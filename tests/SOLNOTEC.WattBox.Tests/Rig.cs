@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using SOLNOTEC.Devices;
 using Xunit;
@@ -18,7 +19,7 @@ public sealed class Rig : IDisposable
     {
         StandIn = new WattBoxStandIn(telnet ? 0 : -1, http ? 0 : -1);
         StandIn.Outlets.Add(new WattBoxStandIn.Outlet { Name = "Router", On = true, Mode = 0 });
-        StandIn.Outlets.Add(new WattBoxStandIn.Outlet { Name = "TV, Left", On = false, Mode = 0 });
+        StandIn.Outlets.Add(new WattBoxStandIn.Outlet { Name = "TV", On = false, Mode = 0 });
         StandIn.Outlets.Add(new WattBoxStandIn.Outlet { Name = "Amp", On = true, Mode = 2 });
         StandIn.Start();
         Box.HttpPort = StandIn.HttpPort;
@@ -44,6 +45,8 @@ public sealed class Rig : IDisposable
 
         Assert.True(Has(text), $"no '{text}' in: {string.Join(" | ", Snapshot())}");
     }
+
+    public string Last() => Snapshot().LastOrDefault();
 
     public bool Has(string text) => Snapshot().Contains(text);
 

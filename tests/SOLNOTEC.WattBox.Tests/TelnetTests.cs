@@ -11,7 +11,7 @@ public class TelnetTests
         Assert.True(rig.Link());
         Assert.Equal(WattBoxProtocol.telnet, rig.Box.Protocol);
         Assert.Equal(new[] { "WB-700-IPV-12", "2.0.0.1", "wattbox-standin", "ST0000000001" }, new[] { rig.Box.Model, rig.Box.Firmware, rig.Box.Hostname, rig.Box.SerialNumber });
-        Assert.Equal(new[] { "add Router", "add TV, Left", "add Amp" }, rig.Snapshot());
+        Assert.Equal(new[] { "add Router", "add TV", "add Amp" }, rig.Snapshot());
         Assert.Equal(new[] { true, false, true }, rig.Box.Outlets.Values.Select(o => o.isOn));
         Assert.Equal(new[] { WattBoxMode.enabled, WattBoxMode.enabled, WattBoxMode.resetOnly }, rig.Box.Outlets.Values.Select(o => o.Mode));
     }
@@ -33,7 +33,7 @@ public class TelnetTests
         using Rig rig = new Rig();
         Assert.True(rig.Link());
         rig.Outlet(2).setClose();
-        rig.Expect("update 2 on TV, Left available");
+        rig.Expect("update 2 on TV available");
         rig.Outlet(1).setOpen();
         rig.Expect("update 1 off Router available");
         rig.Outlet(1).setToggle();
@@ -61,7 +61,7 @@ public class TelnetTests
         Assert.Equal("error", rig.Snapshot().Last());
 
         Assert.True(rig.Box.Command("outlet 2 on"));
-        rig.Expect("update 2 on TV, Left available");
+        rig.Expect("update 2 on TV available");
         Assert.Equal(1, rig.StandIn.Outlets[0].Mode);
 
         rig.Box.Dispose();
@@ -87,7 +87,7 @@ public class TelnetTests
         rig.StandIn.DropSessions();
         rig.Expect("update 1 on Router unavailable");
         rig.StandIn.Outlets[1].On = true;
-        rig.Expect("update 2 on TV, Left available", 20);
+        rig.Expect("update 2 on TV available", 20);
         rig.Expect("update 1 on Router available");
     }
 }

@@ -49,6 +49,11 @@ namespace SOLNOTEC.Devices
         internal const string cpXmlTagSerial = "serial_number";
 
         /// <summary>
+        /// HTTP/XML tag of the model.
+        /// </summary>
+        internal const string cpXmlTagModel = "hardware_version";
+
+        /// <summary>
         /// HTTP/XML tag of the outlet names.
         /// </summary>
         internal const string cpXmlTagName = "outlet_name";
@@ -867,10 +872,10 @@ namespace SOLNOTEC.Devices
                 return false;
             }
 
-            setModel(status.Hostname);
-            setHostname(status.Firmware);
+            setModel(status.Description);
+            setHostname(status.Hostname);
             setSerialNumber(status.Serial);
-            setFirmware(status.Description);
+            setFirmware(status.Firmware);
             updateOutletNames(status.OutletNames);
             updateOutletValues(status.OutletStates);
             updateOutletModes(status.Modes);

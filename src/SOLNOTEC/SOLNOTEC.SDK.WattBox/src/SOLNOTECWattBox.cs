@@ -100,7 +100,7 @@ internal sealed class WattBoxHttpConnector : IDisposable
 
             lock (LockAccess)
             {
-                http.getString($"{cpSetOutlet}{plugNumber}={value}", 3);
+                http.getString($"{cpSetOutlet}{plugNumber}&command={value}", 3);
                 code = http.Response?.StatusCode ?? HttpStatusCode.ServiceUnavailable;
             }
 
@@ -137,8 +137,8 @@ internal sealed class WattBoxHttpConnector : IDisposable
         {
             Hostname = getXmlValue(root, cpXmlTagSystem),
             Firmware = getXmlValue(root, cpXmlTagFirmware),
-            Serial = getXmlValue(root, cpXmlTagBoot),
-            Description = getXmlValue(root, cpXmlTagSerial),
+            Serial = getXmlValue(root, cpXmlTagSerial),
+            Description = getXmlValue(root, cpXmlTagModel),
             OutletNames = SOLNOTECWattBox.parseNames(getXmlValue(root, cpXmlTagName)),
             OutletStates = parseStates(getXmlValue(root, cpXmlTagState)).Select(s => s != cpButtonOff).ToList(),
             Modes = parseStates(getXmlValue(root, cpXmlTagMode)).Select(parseMode).ToList()
