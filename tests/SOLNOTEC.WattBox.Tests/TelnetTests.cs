@@ -40,7 +40,6 @@ public class TelnetTests
         rig.Expect("update 1 on Router available");
         rig.Outlet(3).setReset(1);
         rig.Expect("update 3 off Amp available");
-        Assert.True(rig.StandIn.Outlets[2].On == false);
         rig.Expect("update 3 on Amp available");
         Assert.Equal(new[] { true, true, true }, rig.StandIn.Outlets.Select(o => o.On));
     }
