@@ -475,7 +475,7 @@ namespace SOLNOTEC.Devices
             setProtocol(WattBoxProtocol.xml);
 
             // process login.
-            if (http.IsAuthenticated())
+            if (http.IsUnauthorized())
             {
                 onInvalidLogin?.Invoke();
                 return false;
@@ -863,7 +863,7 @@ namespace SOLNOTEC.Devices
             DeviceStatus status = http?.FetchStatus();
             if (status == null)
             {
-                if (http != null && http.IsAuthenticated())
+                if (http != null && http.IsUnauthorized())
                 {
                     onInvalidLogin?.Invoke();
                 }
@@ -900,7 +900,7 @@ namespace SOLNOTEC.Devices
 
             if (!http.SetOutletState(outlet, value))
             {
-                if (http.IsAuthenticated())
+                if (http.IsUnauthorized())
                 {
                     onInvalidLogin?.Invoke();
                 }

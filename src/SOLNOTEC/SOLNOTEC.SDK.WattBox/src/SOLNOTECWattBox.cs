@@ -18,9 +18,9 @@ internal sealed class WattBoxHttpConnector : IDisposable
     private SOLNOTECHttp http;
     private readonly object LockAccess = new object();
 
-    public bool IsAuthenticated() => isUnauthorized;
+    public bool IsUnauthorized() => isUnauthorized;
 
-    private void IsAuthenticated(bool value) => isUnauthorized = value;
+    private void IsUnauthorized(bool value) => isUnauthorized = value;
 
     public bool Connect(string IPAddress, int Port, string Username, string Password)
     {
@@ -40,7 +40,7 @@ internal sealed class WattBoxHttpConnector : IDisposable
                 return false;
             }
 
-            return FetchStatus() != null || IsAuthenticated();
+            return FetchStatus() != null || IsUnauthorized();
         }
         catch (Exception ex)
         {
@@ -69,7 +69,7 @@ internal sealed class WattBoxHttpConnector : IDisposable
                 code = http.Response?.StatusCode ?? HttpStatusCode.ServiceUnavailable;
             }
 
-            IsAuthenticated(code == HttpStatusCode.Unauthorized);
+            IsUnauthorized(code == HttpStatusCode.Unauthorized);
 
             if (code != HttpStatusCode.OK || string.IsNullOrEmpty(response))
             {
@@ -104,7 +104,7 @@ internal sealed class WattBoxHttpConnector : IDisposable
                 code = http.Response?.StatusCode ?? HttpStatusCode.ServiceUnavailable;
             }
 
-            IsAuthenticated(code == HttpStatusCode.Unauthorized);
+            IsUnauthorized(code == HttpStatusCode.Unauthorized);
 
             return code == HttpStatusCode.OK;
         }
