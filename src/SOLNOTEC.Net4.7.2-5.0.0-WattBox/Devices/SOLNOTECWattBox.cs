@@ -423,8 +423,8 @@ namespace SOLNOTEC.Devices
             {
                 LogConsole = onConsole,
                 LogException = onException,
-                LoginPrompted = processLogin,
-                Ready = processBadLogin,
+                LoggedIn = processLogin,
+                LoginFailed = processBadLogin,
                 Disconnected = processDisconnect,
                 LineReceived = processResponse,
             };

@@ -33,8 +33,8 @@ internal sealed class WattBoxTcpClient : IDisposable
 
     public Action<string> LogConsole;
     public Action<string, Exception> LogException;
-    public Action LoginPrompted;
-    public Action Ready;
+    public Action LoggedIn;
+    public Action LoginFailed;
     public Action Disconnected;
     public Action<string> LineReceived;
 
@@ -303,7 +303,7 @@ internal sealed class WattBoxTcpClient : IDisposable
         if (line.IndexOf(LoginSuccessText, StringComparison.OrdinalIgnoreCase) >= 0)
         {
             IsLoggedIn(true);
-            LoginPrompted?.Invoke();
+            LoggedIn?.Invoke();
             return;
         }
 
@@ -357,7 +357,7 @@ internal sealed class WattBoxTcpClient : IDisposable
         }
 
         loginFailed = true;
-        Ready?.Invoke();
+        LoginFailed?.Invoke();
         ThreadPool.QueueUserWorkItem(disconnectCallback);
     }
 
