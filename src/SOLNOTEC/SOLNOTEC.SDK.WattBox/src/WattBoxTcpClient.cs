@@ -88,7 +88,7 @@ internal sealed class WattBoxTcpClient : IDisposable
             };
             tcp.enableKeepAlive();
 
-            if (tcp.Link(IPAddress, Port, true) && tcp.isConnected)
+            if (tcp.Link(IPAddress, Port, true) && (loginFailed || tcp.isConnected))
             {
                 return true;
             }
