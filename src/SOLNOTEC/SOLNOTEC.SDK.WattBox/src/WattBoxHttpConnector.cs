@@ -133,7 +133,7 @@ internal sealed class WattBoxHttpConnector : IDisposable
             return null;
         }
 
-        DeviceStatus boot = new DeviceStatus
+        DeviceStatus status = new DeviceStatus
         {
             Hostname = getXmlValue(root, cpXmlTagSystem),
             Firmware = getXmlValue(root, cpXmlTagFirmware),
@@ -144,12 +144,12 @@ internal sealed class WattBoxHttpConnector : IDisposable
             Modes = parseStates(getXmlValue(root, cpXmlTagMode)).Select(parseMode).ToList()
         };
 
-        if (boot.OutletNames.Count == 0 && boot.OutletStates.Count == 0)
+        if (status.OutletNames.Count == 0 && status.OutletStates.Count == 0)
         {
             return null;
         }
 
-        return boot;
+        return status;
     }
 
     private static string getXmlValue(XElement root, string tag)
