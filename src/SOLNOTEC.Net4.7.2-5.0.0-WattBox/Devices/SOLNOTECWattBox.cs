@@ -39,11 +39,6 @@ namespace SOLNOTEC.Devices
         internal const string cpXmlTagFirmware = "firmware_version";
 
         /// <summary>
-        /// HTTP/XML tag of the auto reboot flag.
-        /// </summary>
-        internal const string cpXmlTagBoot = "auto_reboot";
-
-        /// <summary>
         /// HTTP/XML tag of the serial number.
         /// </summary>
         internal const string cpXmlTagSerial = "serial_number";
