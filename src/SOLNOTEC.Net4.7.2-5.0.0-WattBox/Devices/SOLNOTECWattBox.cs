@@ -595,15 +595,15 @@ namespace SOLNOTEC.Devices
                     break;
 
                 case WattBoxProtocol.xml:
-                    WattBoxOutlet outlet2;
+                    WattBoxOutlet wattBoxOutlet;
                     lock (outletLock)
                     {
-                        outlets.TryGetValue(outlet, out outlet2);
+                        outlets.TryGetValue(outlet, out wattBoxOutlet);
                     }
 
-                    if (outlet2 != null)
+                    if (wattBoxOutlet != null)
                     {
-                        httpSetOutlet(outlet, outlet2.isOn ? 0 : 1);
+                        httpSetOutlet(outlet, wattBoxOutlet.isOn ? 0 : 1);
                     }
 
                     break;
@@ -675,41 +675,40 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            int num;
+            int modeNumber;
             switch (mode)
             {
                 case WattBoxMode.disabled:
-                    num = 1;
+                    modeNumber = 1;
                     break;
 
                 case WattBoxMode.enabled:
-                    num = 0;
+                    modeNumber = 0;
                     break;
 
                 default:
-                    num = 2;
+                    modeNumber = 2;
                     break;
             }
 
-            int num2 = num;
-            if (!sendTelnet(string.Format("outlet {0} mode {1}", outlet, num2)))
+            if (!sendTelnet(string.Format("outlet {0} mode {1}", outlet, modeNumber)))
             {
                 return;
             }
 
-            WattBoxOutlet outlet2;
+            WattBoxOutlet wattBoxOutlet;
             lock (outletLock)
             {
-                outlets.TryGetValue(outlet, out outlet2);
+                outlets.TryGetValue(outlet, out wattBoxOutlet);
             }
 
-            if (outlet2 == null)
+            if (wattBoxOutlet == null)
             {
                 return;
             }
 
-            outlet2.ApplyMode(mode);
-            onUpdate?.Invoke(outlet2);
+            wattBoxOutlet.ApplyMode(mode);
+            onUpdate?.Invoke(wattBoxOutlet);
         }
 
         /// <summary>
@@ -745,8 +744,8 @@ namespace SOLNOTEC.Devices
         private void telnetRefresh()
         {
             onConsole?.Invoke($"SOLNOTECWattBox: telnetRefresh");
-            string[] array = new string[7] { "outlet all status", "outlet all current status", "outlet all power status", "get outlet names", "get outlet count", "outlet name status", "outlet mode status" };
-            foreach (string line in array)
+            string[] requests = { "outlet all status", "outlet all current status", "outlet all power status", "get outlet names", "get outlet count", "outlet name status", "outlet mode status" };
+            foreach (string line in requests)
             {
                 if (!sendTelnet(line))
                 {
@@ -791,47 +790,47 @@ namespace SOLNOTEC.Devices
                 }
                 else
                 {
-                    int num = response.IndexOf('=');
-                    if (num >= 1 && (response[0] == '?' || response[0] == '~'))
+                    int separator = response.IndexOf('=');
+                    if (separator >= 1 && (response[0] == '?' || response[0] == '~'))
                     {
-                        string text = response.Substring(1, num - 1);
-                        string text2 = response.Substring(num + 1).Trim();
-                        if (!(text == "Model"))
+                        string key = response.Substring(1, separator - 1);
+                        string value = response.Substring(separator + 1).Trim();
+                        if (key != "Model")
                         {
-                            switch (text)
+                            switch (key)
                             {
                                 case "Firmware":
-                                    setFirmware(text2);
+                                    setFirmware(value);
                                     break;
                                 case "Hostname":
-                                    setHostname(text2);
+                                    setHostname(value);
                                     break;
                                 case "SerialNumber":
-                                    setSerialNumber(text2);
+                                    setSerialNumber(value);
                                     break;
                                 case "OutletCount":
-                                    if (int.TryParse(text2, out var result))
+                                    if (int.TryParse(value, out int count))
                                     {
-                                        updateOutletCount(result);
+                                        updateOutletCount(count);
                                     }
 
                                     break;
                                 case "OutletNames":
-                                    updateOutletNames(parseNames(text2));
+                                    updateOutletNames(parseNames(value));
                                     namesReceived = true;
                                     break;
                                 case "OutletStatus":
-                                    updateOutletValues(text2.Split(',').Select((string a) => a == "1").ToList());
+                                    updateOutletValues(value.Split(',').Select(a => a == "1").ToList());
                                     break;
                                 case "OutletMode":
-                                    updateOutletModes(text2.Split(',').Select((string a) => a == "0" ? WattBoxMode.enabled : a == "1" ? WattBoxMode.disabled : a == "2" ? WattBoxMode.resetOnly : WattBoxMode.unknown).ToList());
+                                    updateOutletModes(value.Split(',').Select(a => a == "0" ? WattBoxMode.enabled : a == "1" ? WattBoxMode.disabled : a == "2" ? WattBoxMode.resetOnly : WattBoxMode.unknown).ToList());
                                     modesReceived = true;
                                     break;
                             }
                         }
                         else
                         {
-                            setModel(text2);
+                            setModel(value);
                         }
 
                         if (namesReceived && modesReceived)
@@ -919,17 +918,12 @@ namespace SOLNOTEC.Devices
             text = text ?? string.Empty;
             if (text.Contains("\""))
             {
-                return nameRegex.Matches(text).Cast<Match>().Select(delegate(Match a)
-                {
-                    string value = a.Value;
-                    return value.Substring(1, value.Length - 2);
-                })
-                    .ToList();
+                return nameRegex.Matches(text).Cast<Match>().Select(a => a.Value.Substring(1, a.Value.Length - 2)).ToList();
             }
 
-            if (!(text.Trim() == string.Empty))
+            if (text.Trim() != string.Empty)
             {
-                return text.Split(',').Select((string a) => a.Trim()).ToList();
+                return text.Split(',').Select(a => a.Trim()).ToList();
             }
 
             return new List<string>();
@@ -1060,7 +1054,7 @@ namespace SOLNOTEC.Devices
             List<WattBoxOutlet> list;
             lock (outletLock)
             {
-                list = outlets.Values.Where((WattBoxOutlet a) => a.isAvailable != b).ToList();
+                list = outlets.Values.Where(a => a.isAvailable != b).ToList();
             }
 
             foreach (WattBoxOutlet item in list)
