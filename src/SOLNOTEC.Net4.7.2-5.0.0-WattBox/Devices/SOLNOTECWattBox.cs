@@ -213,8 +213,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Address update.
         /// </summary>
-        /// <param name="b">address to set.</param>
-        private void setAddress(string b) => address = b;
+        /// <param name="value">address to set.</param>
+        private void setAddress(string value) => address = value;
 
         /// <summary>
         /// Gets or sets the Telnet port to use when connecting the WattBox.
@@ -244,8 +244,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Protocol Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setProtocol(WattBoxProtocol b) => protocol = b;
+        /// <param name="value">value to set.</param>
+        private void setProtocol(WattBoxProtocol value) => protocol = value;
 
         /// <summary>
         /// Gets the current connected device model.
@@ -255,8 +255,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Model Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setModel(string b) => model = b;
+        /// <param name="value">value to set.</param>
+        private void setModel(string value) => model = value;
 
         /// <summary>
         /// Gets the current connect device firmware.
@@ -266,8 +266,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Firmware Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setFirmware(string b) => firmware = b;
+        /// <param name="value">value to set.</param>
+        private void setFirmware(string value) => firmware = value;
 
         /// <summary>
         /// Gets the current connected device host name.
@@ -277,8 +277,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Hostname Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setHostname(string b) => hostname = b;
+        /// <param name="value">value to set.</param>
+        private void setHostname(string value) => hostname = value;
 
         /// <summary>
         /// Gets the current connected device serial number.
@@ -288,8 +288,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Serial NUmber Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setSerialNumber(string b) => serialNumber = b;
+        /// <param name="value">value to set.</param>
+        private void setSerialNumber(string value) => serialNumber = value;
 
         /// <summary>
         /// Gets the current number of outlets found on the connected device.
@@ -313,8 +313,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Udpates the LinkedStatus
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setLinked(bool b) => linked = b;
+        /// <param name="value">value to set.</param>
+        private void setLinked(bool value) => linked = value;
 
         /// <summary>
         /// Gets all the individual outlets on the WattBox
@@ -727,9 +727,9 @@ namespace SOLNOTEC.Devices
             return false;
         }
 
-        private bool sendTelnet(string b)
+        private bool sendTelnet(string line)
         {
-            onConsole?.Invoke($"SOLNOTECWattBox: write to telnet:" + b);
+            onConsole?.Invoke($"SOLNOTECWattBox: write to telnet:" + line);
             if (telnet == null || !telnet.IsLoggedIn())
             {
                 onError?.Invoke($"WattBox {Address} is not connected please be sure to call Link first.");
@@ -737,7 +737,7 @@ namespace SOLNOTEC.Devices
             }
             else
             {
-                return telnet.SendLine(b);
+                return telnet.SendLine(line);
             }
         }
 
@@ -1030,15 +1030,15 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Emits an update for each of the given outlets when linked.
         /// </summary>
-        /// <param name="b">outlets that changed.</param>
-        private void notifyUpdated(List<WattBoxOutlet> b)
+        /// <param name="changed">outlets that changed.</param>
+        private void notifyUpdated(List<WattBoxOutlet> changed)
         {
             if (!isLinked)
             {
                 return;
             }
 
-            foreach (WattBoxOutlet item in b)
+            foreach (WattBoxOutlet item in changed)
             {
                 onUpdate?.Invoke(item);
             }
@@ -1047,19 +1047,19 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Updates the Availability of all the Outlets.
         /// </summary>
-        /// <param name="b">Is the avaialbe?</param>
-        private void updateOutletAvailability(bool b)
+        /// <param name="available">Is the avaialbe?</param>
+        private void updateOutletAvailability(bool available)
         {
-            onConsole?.Invoke($"SOLNOTECWattBox: updateOutletAvailability isAvailable:{b}");
+            onConsole?.Invoke($"SOLNOTECWattBox: updateOutletAvailability isAvailable:{available}");
             List<WattBoxOutlet> list;
             lock (outletLock)
             {
-                list = outlets.Values.Where(a => a.isAvailable != b).ToList();
+                list = outlets.Values.Where(a => a.isAvailable != available).ToList();
             }
 
             foreach (WattBoxOutlet item in list)
             {
-                item.isAvailable = b;
+                item.isAvailable = available;
             }
 
             notifyUpdated(list);
@@ -1115,8 +1115,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Outlet Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setNumber(int b) => number = b;
+        /// <param name="value">value to set.</param>
+        private void setNumber(int value) => number = value;
 
         /// <summary>
         /// Gets the Parent WattBox.
@@ -1126,8 +1126,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Controlled Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        private void setController(SOLNOTECWattBox b) => controller = b;
+        /// <param name="value">value to set.</param>
+        private void setController(SOLNOTECWattBox value) => controller = value;
 
         /// <summary>
         /// Gets the mode of the Outlet.
@@ -1137,8 +1137,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal Mode Update.
         /// </summary>
-        /// <param name="b">value to set.</param>
-        internal void ApplyMode(WattBoxMode b) => mode = b;
+        /// <param name="value">value to set.</param>
+        internal void ApplyMode(WattBoxMode value) => mode = value;
 
         /// <summary>
         /// Closes or Turns On the Outlet.
@@ -1200,18 +1200,18 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Internal State and Name Update.
         /// </summary>
-        /// <param name="b">on state to set.</param>
-        /// <param name="g">name to set, ignored when empty.</param>
+        /// <param name="on">on state to set.</param>
+        /// <param name="name">name to set, ignored when empty.</param>
         /// <returns>true if state change detected else false.</returns>
-        internal bool ApplyState(bool b, string g)
+        internal bool ApplyState(bool on, string name)
         {
-            onConsole?.Invoke($"WattBox Outlet:{Number}, SetState: on:{b} name:{g}");
-            bool result = isOn != b || (!string.IsNullOrEmpty(g) && g != Name);
-            isOn = b;
-            state = (b ? SOLNOTECMoveState.closed : SOLNOTECMoveState.open);
-            if (!string.IsNullOrEmpty(g))
+            onConsole?.Invoke($"WattBox Outlet:{Number}, SetState: on:{on} name:{name}");
+            bool result = isOn != on || (!string.IsNullOrEmpty(name) && name != Name);
+            isOn = on;
+            state = on ? SOLNOTECMoveState.closed : SOLNOTECMoveState.open;
+            if (!string.IsNullOrEmpty(name))
             {
-                Name = g;
+                Name = name;
             }
 
             return result;
