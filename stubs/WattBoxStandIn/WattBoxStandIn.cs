@@ -210,7 +210,12 @@ public class WattBoxStandIn : IDisposable
             List<Outlet> chosen = number == 0 ? Outlets.ToList() : new List<Outlet> { Outlets[number - 1] };
             chosen.ForEach(o => o.On = action == "on" || (action == "toggle" && !o.On));
             broadcast();
-            if (action == "reset")
+            if (action == "reset" && seconds == 0)
+            {
+                chosen.ForEach(o => o.On = true);
+                broadcast();
+            }
+            else if (action == "reset")
             {
                 Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ =>
                 {
