@@ -2,6 +2,9 @@ using System.Threading;
 using SOLNOTEC.Support;
 using Xunit;
 
+// Timer ticks are measured, so this runs alone, after the tests that load the machine.
+[CollectionDefinition(nameof(PollingTests), DisableParallelization = true)]
+[Collection(nameof(PollingTests))]
 public class PollingTests
 {
     [Fact]
